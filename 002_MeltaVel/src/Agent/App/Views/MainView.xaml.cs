@@ -1,6 +1,4 @@
 using Microsoft.Win32;
-using MeltaVel.Agent.App.Cluster;
-using MeltaVel.Agent.App.Models;
 using MeltaVel.Agent.App.ViewModels;
 using MeltaVel.Core.Helpers;
 using System.Windows;
