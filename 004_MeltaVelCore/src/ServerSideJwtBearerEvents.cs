@@ -38,9 +38,9 @@ namespace MeltaVel.Core
                 return;
             }
 
-            // Item2 holds the key as JSON with base64url X and Y coordinates of a P-521 point.
+            // publicKey holds the key as JSON with base64url X and Y coordinates of a P-521 point.
             var publickey = _dataService.GetPublicKey(kid);
-            if (string.IsNullOrEmpty(publickey.Item2))
+            if (string.IsNullOrEmpty(publickey.publicKey))
             {
                 context.Fail("Clé publique introuvable.");
                 return;
@@ -48,7 +48,7 @@ namespace MeltaVel.Core
 
             // Malformed JSON throws here, outside the try block, so it is not turned into
             // context.Fail.
-            EcdsaPublicKey? ecdsaPublicKey=JsonSerializer.Deserialize<EcdsaPublicKey>(publickey.Item2);
+            EcdsaPublicKey? ecdsaPublicKey=JsonSerializer.Deserialize<EcdsaPublicKey>(publickey.publicKey);
             if(ecdsaPublicKey==null)
             {
                 context.Fail("Clé publique invalide.");
