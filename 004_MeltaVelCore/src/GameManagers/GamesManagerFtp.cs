@@ -851,7 +851,7 @@ public class GamesManagerFtp(
         }
 
         // Création du fichier game.ini
-        var iniFile = PathUtils.Combine(null, gameDir, "game.ini");
+        var iniFile = PathUtils.Combine("/", gameDir, "game.ini");
         logger.LogInformation("Creating ini file {f}", iniFile);
         try
         {

@@ -14,7 +14,7 @@ public class GamesManagerFtpTests
     {
         using var env = new GamesEnv();
         var rust = env.RemoteGames + "/rust";
-        env.Put(rust + "/game.ini", "; fait main\r\n[Game]\r\nTitle = Rust\r\nCover=cover.jpg\r\nMaxPlayers=100\r\nIsFeatured=True\r\n");
+        env.Put(rust + "/game.ini", "; fait main\r\n[Game]\r\nTitle = Rust\r\nCover=cover.jpg\r\nMaxPlayers=100\r\nIsFeatured=True\r\nStartCommand=bin\\new\\rust.exe\r\n");
         foreach (var f in new[] { "cover.jpg", "screenshot1.jpg", "screenshot2.jpg", "logo.png" })
             env.Put(rust + "/resources/" + f, [1, 2, 3]);
         env.Put(rust + "/game_start.cmd", "start \"\" \"%~dp0\\bin\\RustClient.exe\"\r\nstart \"\" \"%~dp0\\bin\\RustClient.exe\"\r\n");
@@ -29,6 +29,7 @@ public class GamesManagerFtpTests
         Assert.Equal(["quake", "rust"], games.Select(g => g.FolderSlug));
         var r = games[1];
         Assert.Equal(("Rust", "cover.jpg", 100, true, true), (r.Title, r.Cover, r.MaxPlayers, r.IsFeatured, r.IsCompressedAvailable));
+        Assert.Equal("bin\\new\\rust.exe", r.StartCommand);
         Assert.Equal(["screenshot1.jpg", "screenshot2.jpg"], r.Screenshots.Order());
         Assert.False(games[0].IsCompressedAvailable);
         Assert.Null(await ftp.GetGame("nope"));
