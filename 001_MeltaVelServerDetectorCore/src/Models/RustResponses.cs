@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using MeltaVel.Server.Detector.Core.Parsers;
 
 namespace MeltaVel.Server.Detector.Core.Models;
 /// <summary>
