@@ -6,7 +6,7 @@ cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive
 if ! command -v mysqld >/dev/null || ! command -v sshd >/dev/null || ! command -v 7z >/dev/null; then
   apt-get update -qq
-  apt-get install -y -qq mariadb-server openssh-server p7zip-full >/dev/null
+  apt-get install -y -qq mariadb-server openssh-server p7zip-full iproute2 >/dev/null
 fi
 
 # MariaDB: database and account of the detector's appsettings.json
