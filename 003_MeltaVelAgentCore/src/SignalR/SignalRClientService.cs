@@ -35,9 +35,7 @@ public class SignalRClientService(
             {
                 await agentToServer.StartAsync(stoppingToken);
 
-                // Because StartAsync swallows connection errors, this state becomes Connected
-                // after the first loop pass even if the server was never reached.
-                if (_lastConnectionState != HubConnectionState.Connected)
+                if (_lastConnectionState != HubConnectionState.Connected && agentToServer.Connection.State == HubConnectionState.Connected)
                 {
                     logger.LogInformation("Connexion SignalR rétablie.");
                     _lastConnectionState = HubConnectionState.Connected;
@@ -65,7 +63,7 @@ public class SignalRClientService(
         await _specsHashLock.WaitAsync(ct);
         try
         {
-            var specs = await hw.GetAsync(forceRefresh: false);     
+            var specs = await hw.GetAsync(enrichWithLibreHardwareMonitor: false);     
             var newHash = MachineSpecs.GetMd5Hash(specs);
             
             var localAppData = Const.BelneBexLocalAppDataDir;
