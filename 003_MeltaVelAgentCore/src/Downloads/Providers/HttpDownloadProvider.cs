@@ -73,12 +73,12 @@ namespace MeltaVel.Agent.Core.Downloads.Providers
                 
                 var downloadProgress = new RangeProgressReporter(_logger,
                     gameSlug, _agentToWeb, 
-                    rangeStart: 0, rangeSpan: 50,
-                    cancellationToken: token);
+                    basePercent: 0, rangePercent: 50,
+                    token: token);
             
                 var extractProgress = new RangeProgressReporter(_logger,
                     gameSlug, _agentToWeb, 
-                    rangeStart: 50, rangeSpan: 50, cancellationToken: token);
+                    basePercent: 50, rangePercent: 50, token: token);
                 
                 downloader.DownloadStarted += async (s, e) =>
                 {

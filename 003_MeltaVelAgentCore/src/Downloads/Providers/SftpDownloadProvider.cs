@@ -138,7 +138,7 @@ public class SftpDownloadProvider(
     private async Task<long> GetTotalSizeAsync(SftpClient ftp, string remoteDir, CancellationToken token)
     {
         long totalSize = 0;
-        var files = await ftp.ListDirectoryAsync(remoteDir, token).ToListAsync(token);
+        var files = await MeltaVel.Core.Extensions.ToListAsync(ftp.ListDirectoryAsync(remoteDir, token), token);
 
         foreach (var f in files)
         {
