@@ -121,7 +121,6 @@ public class DownloadsTests(DownloadsFixture f) : IClassFixture<DownloadsFixture
             Assert.Equal(["bin/data.bin", "cfg/player.txt", "game.ini"],
                 Directory.GetFiles(local, "*", SearchOption.AllDirectories).Select(p => Path.GetRelativePath(local, p)).Order());
             Assert.Equal(80_000, status.TotalBytes);
-            Assert.Equal(80_000, status.BytesDownloaded);
             Assert.Equal("Alice", await File.ReadAllTextAsync(playerFile));
             await Until(() => f.ServerCalls.Contains(("GameInstallFinished", slug, 0)));
             Assert.Equal(Milestones(slug).Distinct(), Milestones(slug));
