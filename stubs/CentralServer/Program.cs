@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 var builder = WebApplication.CreateBuilder(args);
 var received = new ConcurrentDictionary<string, string>();
 builder.Services.AddSingleton(received);
+builder.Services.AddSignalR();
 var app = builder.Build();
 
 foreach (var endpoint in new[] { "UpdateAvailableServers", "UpdateConnectedPlayers" })
@@ -19,4 +20,5 @@ foreach (var endpoint in new[] { "UpdateAvailableServers", "UpdateConnectedPlaye
         return Results.Ok();
     });
 }
+app.MapHub<AgentsHub>("/agentHub");
 app.Run();
