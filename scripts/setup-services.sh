@@ -23,10 +23,11 @@ if [ -f 001_MeltaVelServerDetectorCore/game_server.sql ]; then
   mariadb -u root meltavel < 001_MeltaVelServerDetectorCore/game_server.sql
 fi
 
-# SFTP: account meltavel / meltavel, games in /srv/meltavel/games, archives in /srv/meltavel/compressed
+# SFTP: account meltavel / meltavel, games in /srv/meltavel/games, archives in /srv/meltavel/compressed;
+# the agent installs games into /var/lib/meltavel/games (its appsettings.json)
 id meltavel >/dev/null 2>&1 || useradd -m -s /bin/bash meltavel
 echo 'meltavel:meltavel' | chpasswd
-mkdir -p /srv/meltavel/games /srv/meltavel/compressed
+mkdir -p /srv/meltavel/games /srv/meltavel/compressed /var/lib/meltavel/games /var/lib/meltavel/resources
 chown -R meltavel:meltavel /srv/meltavel
 mkdir -p /run/sshd
 printf 'PasswordAuthentication yes\nMaxStartups 100:30:200\nMaxSessions 100\n' > /etc/ssh/sshd_config.d/meltavel.conf
