@@ -7,7 +7,7 @@ namespace MeltaVel.Core.Hubs
         public async Task JoinChannel(string channelId)
         {
             await Groups.AddToGroupAsync(this.Context.ConnectionId, channelId);
-            var username = this.Context.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
+            var username = this.Context.User.FindFirst("id")?.Value;
             await Clients.OthersInGroup(channelId).SendAsync("UserJoined", username, this.Context.ConnectionId);
         }
 

@@ -179,7 +179,7 @@ public class WebTests(WebHosts hosts) : IClassFixture<WebHosts>
     {
         await using var a = await Connect("/chat", "alice");
         await using var b = await Connect("/chat", "bob");
-        var joined = Next(a, "UserJoined", x => x[1]?.ToString());
+        var joined = Next(a, "UserJoined", x => $"{x[0]}:{x[1]}");
         var message = Next(b, "ReceiveMessage", x => $"{x[0]}:{x[1]}");
         var offer = Next(b, "ReceiveOffer", x => $"{x[0]}:{x[1]}");
         var answer = Next(a, "ReceiveAnswer", x => $"{x[0]}:{x[1]}");
@@ -187,7 +187,7 @@ public class WebTests(WebHosts hosts) : IClassFixture<WebHosts>
 
         await a.InvokeAsync("JoinChannel", "c1");
         await b.InvokeAsync("JoinChannel", "c1");
-        Assert.Equal(b.ConnectionId, await joined);
+        Assert.Equal("id-bob:" + b.ConnectionId, await joined);
         await a.InvokeAsync("SendMessage", "c1", "salut");
         Assert.Equal("id-alice:salut", await message);
         await a.InvokeAsync("SendOffer", b.ConnectionId, "sdp-offer");
