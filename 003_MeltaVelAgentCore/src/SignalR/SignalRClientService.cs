@@ -28,6 +28,13 @@ public class SignalRClientService(
     {
         logger.LogInformation("Démarrage du service de connexion SignalR Agent -> Server...");
 
+        // The connection's own reconnections do not pass through the loop below: check the specs there too.
+        agentToServer.Connection.Reconnected += connectionId =>
+        {
+            _ = Task.Run(() => CheckForMachineSpecsChange(stoppingToken), stoppingToken);
+            return Task.CompletedTask;
+        };
+
         //initiate connection
         while (!stoppingToken.IsCancellationRequested)
         {

@@ -47,7 +47,7 @@ public class CentralServerLinkTests
     }
 
     [Fact]
-    public async Task AgentStartedBeforeServer_TakesItsSettings_SendsSpecsOnce_ThenAsksOnNextConnection()
+    public async Task AgentStartedBeforeServer_TakesItsSettings_SendsSpecsOnce_ThenAsksOnEachReconnection()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -60,13 +60,18 @@ public class CentralServerLinkTests
         var api = AgentApi.Create(url + "/agentHub");
         await api.StartAsync();
 
-        var builder = WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls(url);
-        builder.Services.AddSignalR();
-        builder.Services.AddSingleton(central);
-        await using var server = builder.Build();
-        server.MapHub<CentralHub>("/agentHub");
-        await server.StartAsync();
+        async Task<WebApplication> StartServer()
+        {
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls(url);
+            builder.Services.AddSignalR();
+            builder.Services.AddSingleton(central);
+            var server = builder.Build();
+            server.MapHub<CentralHub>("/agentHub");
+            await server.StartAsync();
+            return server;
+        }
+        var server = await StartServer();
         try
         {
             // First connection: no specs.txt yet, so it is written and the specs are sent.
@@ -83,10 +88,16 @@ public class CentralServerLinkTests
             await AgentApi.WaitUntil(() => central.Calls.Contains("HasMachineSpecsChanged " + File.ReadAllText(specsFile)));
             await AgentApi.WaitUntil(() => api.Get<Storage>().LocalGamesDir == central.GamesDir);
             Assert.Single(central.Calls, "MachineSpecsChanged");
+
+            // The server restarts while the agent runs: the link comes back on its own and the server is asked again.
+            await server.DisposeAsync();
+            server = await StartServer();
+            await AgentApi.WaitUntil(() => central.Calls.Count(c => c.StartsWith("HasMachineSpecsChanged")) == 2, 30);
         }
         finally
         {
             await api.StopAsync();
+            await server.DisposeAsync();
         }
     }
 }
