@@ -13,6 +13,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Serilog;
+using Velopack;
 
 namespace MeltaVel.Agent.App;
 
@@ -25,6 +26,8 @@ public partial class App : Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
+        // Velopack's hooks, and the locator that every UpdateManager needs: before anything else.
+        VelopackApp.Build().Run();
         base.OnStartup(e);
         Log.Logger = new LoggerConfiguration()
             .WriteTo.File(Path.Combine(AppContext.BaseDirectory, "logs", "logs.txt"))
