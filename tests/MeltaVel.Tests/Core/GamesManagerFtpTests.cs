@@ -132,14 +132,6 @@ public class GamesManagerFtpTests
     public async Task InstallFromArchive_ExtractsWith7zAndTakesServerIni()
     {
         using var env = new GamesEnv();
-        var tools = Path.Combine(AppContext.BaseDirectory, "Resources", "Tools");
-        if (!File.Exists(Path.Combine(tools, "7z.exe")))
-        {
-            // Until the build copies stubs/7z.exe here: the same hand-over to Debian's 7z.
-            Directory.CreateDirectory(tools);
-            File.WriteAllText(Path.Combine(tools, "7z.exe"), "#!/bin/sh\nexec 7z \"$@\"\n");
-            File.SetUnixFileMode(Path.Combine(tools, "7z.exe"), (UnixFileMode)0b111_101_101);
-        }
         var src = Directory.CreateDirectory(Path.Combine(env.Local, "src", "quake", "baseq2")).Parent!.Parent!.FullName;
         File.WriteAllBytes(Path.Combine(src, "quake", "baseq2", "pak0.pak"), [9, 8, 7]);
         File.WriteAllText(Path.Combine(src, "quake", "game.ini"), "Title=Old\n");
