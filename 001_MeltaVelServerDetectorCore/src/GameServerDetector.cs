@@ -229,10 +229,11 @@ namespace MeltaVel.Server.Detector.Core
                 // child process.
                 process?.WaitForExit();
 
-                // The trailing space after the port keeps port 80 from matching ":8080 " style
-                // text only partly; the first matching line wins, whatever its protocol.
+                // The first line whose local address (second column) ends with the port wins,
+                // whatever its protocol; PID 0 (TIME_WAIT, the idle process) owns nothing.
                 var line = output?.Split('\n')
-                                  .FirstOrDefault(l => l.Contains($":{port} "));
+                                  .FirstOrDefault(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [_, var local, .., var owner]
+                                                       && local.EndsWith($":{port}") && owner.Trim() != "0");
 
                 // In "netstat -ano" output the PID is the last column of the line.
                 var pidRaw = line?.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault();

@@ -11,6 +11,7 @@ public class WebSocketRconClient : IRconClient
     private readonly ILogger _log;
     private readonly Uri _uri;
     private WebsocketClient? _client;
+    private int _lastIdentifier;
     
     public WebSocketRconClient(string host, int port, string password, ILogger log)
     {
@@ -51,8 +52,9 @@ public class WebSocketRconClient : IRconClient
     {
         if (_client is null) throw new InvalidOperationException("Client non connecté");
 
-        // Completed by the first reply whose Message is non-blank; later replies are ignored
-        // through TrySetResult.
+        // Completed by the first reply that carries this command's Identifier and a non-blank
+        // Message; console or chat output and other commands' replies are ignored.
+        var identifier = Interlocked.Increment(ref _lastIdentifier);
         var tcs = new TaskCompletionSource<string?>();
         // The subscription lives only for this call, so replies arriving after it returns are
         // dropped.
@@ -65,7 +67,8 @@ public class WebSocketRconClient : IRconClient
                 {
                     // Rust renvoie { "Identifier":1, "Message":"STATUS …", "Type":"Generic", "Stacktrace":"" }
                     using var doc = JsonDocument.Parse(msg.Text);
-                    if (doc.RootElement.TryGetProperty("Message", out var m))
+                    if (doc.RootElement.TryGetProperty("Identifier", out var id) && id.GetInt32() == identifier
+                        && doc.RootElement.TryGetProperty("Message", out var m))
                     {
                         var text = m.GetString();
                         if (!string.IsNullOrWhiteSpace(text))
@@ -81,7 +84,7 @@ public class WebSocketRconClient : IRconClient
         // Format standard Rust RCON JSON :
         var payload = JsonSerializer.Serialize(new
         {
-            Identifier = 2,        // n'importe quel entier non nul
+            Identifier = identifier, // entier non nul, propre à chaque commande
             Message    = command,
             Name       = "MeltaVelRcon"
         });

@@ -103,9 +103,9 @@ public class GameServerDetectorService : IHostedService, IDisposable
                 _logger.LogError(ex, "Erreur pendant le scan des serveurs.");
             }
 
-            // Cancellation during the delay throws TaskCanceledException, which ends the loop and
-            // faults the background task.
-            await Task.Delay(TimeSpan.FromMinutes(1), token);
+            // Cancellation during the delay ends the wait; the loop condition then stops the loop.
+            try { await Task.Delay(TimeSpan.FromMinutes(1), token); }
+            catch (OperationCanceledException) { }
         }
 
         _logger.LogInformation("Service de détection arrêté.");

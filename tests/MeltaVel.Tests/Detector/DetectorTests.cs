@@ -1,9 +1,16 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text.Json;
 using MeltaVel.Server.Detector.Core;
 using MeltaVel.Server.Detector.Core.Clients;
 using MeltaVel.Server.Detector.Core.Models;
 using MeltaVel.Server.Detector.Core.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
@@ -57,6 +64,22 @@ public class DetectorScanTests
     }
 
     [Fact]
+    public async Task Detector_StoppedDuringItsWait_EndsCleanly()
+    {
+        using var receiver = new Receiver();
+        var output = new ConcurrentQueue<string>();
+        using var detector = DetectorEnv.Start(receiver.Url, $"ws://127.0.0.1:{DetectorEnv.FreePort()}/none").Run(output.Enqueue);
+        await receiver.WaitFor("/api/server/UpdateAvailableServers", _ => true);
+        await Task.Delay(1000);
+
+        Process.Start("kill", ["-TERM", detector.Process.Id.ToString()]).WaitForExit();
+        Assert.True(detector.Process.WaitForExit(30_000));
+
+        Assert.Equal(0, detector.Process.ExitCode);
+        Assert.Contains(output, line => line.Contains("Service de détection arrêté."));
+    }
+
+    [Fact]
     public async Task Posts_BeforeInitialize_SendNothing()
     {
         var logger = new LevelLogger<GameServerDetector>();
@@ -100,6 +123,31 @@ public class DetectorRconTests(RconStandIn rcon) : IClassFixture<RconStandIn>
         var text = await client.SendAsync("status");
 
         Assert.StartsWith($"hostname: {rcon.Data.GetProperty("Hostname").GetString()}\n", text);
+    }
+
+    [Fact]
+    public async Task RconClient_AnswerIsTheReplyWithItsIdentifier_NotOtherMessages()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.UseWebSockets();
+        // Chat output and another command's reply come before this command's own reply.
+        server.Map("/secret", async (HttpContext ctx) =>
+        {
+            using var ws = await ctx.WebSockets.AcceptWebSocketAsync();
+            var buffer = new byte[4096];
+            var received = await ws.ReceiveAsync(buffer, default);
+            var id = JsonDocument.Parse(buffer.AsMemory(0, received.Count)).RootElement.GetProperty("Identifier").GetInt32();
+            foreach (var (identifier, message) in new[] { (0, "[CHAT] Bob : salut"), (id + 1, "autre réponse"), (id, "hostname: Test") })
+                await ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { Identifier = identifier, Message = message }), WebSocketMessageType.Text, true, default);
+            await ws.ReceiveAsync(buffer, default);
+        });
+        await server.StartAsync();
+        await using var client = new WebSocketRconClient("127.0.0.1", new Uri(server.Urls.First()).Port, "secret", NullLogger.Instance);
+
+        Assert.True(await client.ConnectAsync());
+        Assert.Equal("hostname: Test", await client.SendAsync("status"));
     }
 
     [Fact]
