@@ -10,8 +10,7 @@ public static class AsciiHelper
 {
     public static void PrintLogo()
     {
-        // The {0} and {1} placeholders have no arguments, so they print literally.
-        Console.WriteLine("                 *** {0}.{1} v1.0.1 ***");
+        Console.WriteLine("                 *** {0}.{1} v1.0.1 ***", "MELTAVEL", "AGENT");
         Console.WriteLine("                        POWERED BY                         ");
         // Color is passed as a format argument and is not used by the text, so these lines keep
         // the current console colour.

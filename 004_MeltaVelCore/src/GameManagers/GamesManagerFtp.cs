@@ -132,6 +132,8 @@ public class GamesManagerFtp(
             ulong totalDownloaded = 0;
             double totalProgress = 0;
 
+            var sw = new Stopwatch();
+            sw.Start();
             // Lancer DownloadDirectoryAsync en tant que tâche
             var downloadTask = DownloadDirectoryAsync(ftp, remoteGameDir, localDir1, token, totalSize,
                 progress =>
@@ -199,8 +201,6 @@ public class GamesManagerFtp(
                 await Task.Delay(interval);
             }
 
-            var sw = new Stopwatch();
-            sw.Start();
             logger.LogInformation("Téléchargement en cours...");
             await downloadTask;
             sw.Stop();
@@ -790,10 +790,11 @@ public class GamesManagerFtp(
 
         var gameDir = PathUtils.Combine("/", ftpConfig.Value.GamesDir,
             game.FolderSlug);
+        var resourcesDir = PathUtils.Combine("/", gameDir, "resources");
         var localResourcesDir = storage.LocalResourcesDir;
 
-        // Création du dossier du jeu dans le serveur FTP s'il n'existe pas
-        if (!await EnsureDirectoryExistsAsync(ftp, gameDir, token))
+        // Création du dossier du jeu et de ses ressources dans le serveur FTP s'ils n'existent pas
+        if (!await EnsureDirectoryExistsAsync(ftp, gameDir, token) || !await EnsureDirectoryExistsAsync(ftp, resourcesDir, token))
             return TR.Error("FTP Permission denied while accessing directory " + gameDir);
 
         // Dossier de ressources temporaire local
@@ -821,8 +822,8 @@ public class GamesManagerFtp(
         if (game.Cover.Count > 0)
         {
             var firstCover = game.Cover.First();
-            var coverPath = PathUtils.Combine(null, localResourcesDir, firstCover.Key);
-            if (!await UploadFileAsync(coverPath, firstCover.Value, token))
+            var coverPath = PathUtils.Combine("/", resourcesDir, firstCover.Key);
+            if (!await UploadFileAsync(ftp, coverPath, firstCover.Value, token))
                 return TR.Error("Error uploading cover to " + coverPath);
 
             installableGame.Cover = firstCover.Key;
@@ -832,8 +833,8 @@ public class GamesManagerFtp(
         {
             foreach (var firstCover in game.Screenshots)
             {
-                var coverPath = PathUtils.Combine(null, localResourcesDir, firstCover.Key);
-                if (!await UploadFileAsync(coverPath, firstCover.Value, token))
+                var coverPath = PathUtils.Combine("/", resourcesDir, firstCover.Key);
+                if (!await UploadFileAsync(ftp, coverPath, firstCover.Value, token))
                     return TR.Error("Error uploading screenshot to " + coverPath);
 
                 installableGame.Screenshots.Add(firstCover.Key);
@@ -843,8 +844,8 @@ public class GamesManagerFtp(
         if (game.Logo.Count > 0)
         {
             var firstCover = game.Logo.First();
-            var coverPath = PathUtils.Combine(null, localResourcesDir, firstCover.Key);
-            if (!await UploadFileAsync(coverPath, firstCover.Value, token))
+            var coverPath = PathUtils.Combine("/", resourcesDir, firstCover.Key);
+            if (!await UploadFileAsync(ftp, coverPath, firstCover.Value, token))
                 return TR.Error("Error uploading logo to " + coverPath);
 
             installableGame.Logo = firstCover.Key;
@@ -1022,11 +1023,10 @@ public class GamesManagerFtp(
             var directory = Path.GetDirectoryName(localPath);
             if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
 
-            await using var stream = new FileStream(localPath, FileMode.Create, FileAccess.Write);
-
             // Télécharger et sauvegarder la ressource
-            ftp.DownloadFile(resource, stream);
-            if (File.Exists(resource))
+            await using (var stream = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+                ftp.DownloadFile(resource, stream);
+            if (File.Exists(localPath))
             {
                 logger.LogInformation("Resource downloaded to {localPath}", localPath);
                 var lol = await File.ReadAllBytesAsync(localPath);
@@ -1081,6 +1081,7 @@ public class GamesManagerFtp(
         catch (Exception e)
         {
             logger.LogError(e, "Error while getting game size");
+            return -1;
         }
         finally
         {

@@ -48,7 +48,8 @@ namespace MeltaVel.Core.Hubs
         {
             var username = this.Context.User.FindFirst("id")?.Value;
 
-            Groups.RemoveFromGroupAsync(Context.ConnectionId, username);
+            if (username != null)
+                await Groups.RemoveFromGroupAsync(Context.ConnectionId, username);
 
             await base.OnDisconnectedAsync(exception);
         }

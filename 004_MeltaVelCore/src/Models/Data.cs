@@ -50,10 +50,10 @@ namespace MeltaVel.Core.Models
         public int? ReleaseDate { get; set; }
 
         /// <summary>
-        /// There is no setter, so the list always exists and starts empty.
+        /// Starts empty, so the list always exists even when the key is absent.
         /// </summary>
         [JsonPropertyName("types")]
-        public List<string> Types { get; } = new();
+        public List<string> Types { get; set; } = new();
 
         [JsonPropertyName("verified")]
         public bool? Verified { get; set; }

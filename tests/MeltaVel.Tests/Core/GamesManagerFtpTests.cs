@@ -49,7 +49,7 @@ public class GamesManagerFtpTests
     }
 
     [Fact]
-    public async Task AddGame_WritesIniAndImages_ThenGetGameReadsIt()
+    public async Task AddGame_WritesIniAndUploadsImages_ThenGetGameReadsIt()
     {
         using var env = new GamesEnv();
         var ftp = env.Get<GamesManagerFtp>();
@@ -65,12 +65,13 @@ public class GamesManagerFtpTests
         });
 
         Assert.True(result.IsSuccess, result.Message);
-        Assert.Equal(png, File.ReadAllBytes(Path.Combine(env.Local, "res", "cover.png")));
-        Assert.Equal(jpg, File.ReadAllBytes(Path.Combine(env.Local, "res", "screenshot1.jpg")));
+        Assert.Equal(png, env.Sftp.ReadAllBytes(env.RemoteGames + "/portal/resources/cover.png"));
+        Assert.Equal(jpg, env.Sftp.ReadAllBytes(env.RemoteGames + "/portal/resources/screenshot1.jpg"));
         Assert.Equal("Portal", env.Get<Storage>().Games["portal"].Title);
         var g = await ftp.GetGame("portal");
         Assert.Equal(("Portal", "Ligne 1\nLigne \"2\"", "\"bin\\portal.exe\" -novid", 4.5, 2, true, true, added, "cover.png"),
             (g.Title, g.Description, g.StartCommand, g.SizeGb, g.MaxPlayers, g.IsFeatured, g.UseNotifications, g.DateAdded, g.Cover));
+        Assert.Equal(["screenshot1.jpg"], g.Screenshots);
         Assert.False((await ftp.AddGame(new AddGameModel { Title = "x" })).IsSuccess);
     }
 

@@ -1,5 +1,7 @@
 using MeltaVel.Agent.Core.Hardware;
+using System.Text.Json;
 using MeltaVel.Core.Helpers;
+using MeltaVel.Core.Models;
 using Microsoft.Extensions.Logging.Abstractions;
 using Xunit;
 
@@ -24,6 +26,15 @@ public class HelpersTests
     [InlineData(5L << 30, "5 GB")]
     [InlineData(1L << 50, "1024 TB")]
     public void DiskSpaceHelper_FormatSize(long bytes, string expected) => Assert.Equal(expected, new DiskSpaceHelper().FormatSize(bytes));
+
+    [Fact]
+    public void GamePayload_WithDefaultOptions_KeepsItsTypes()
+    {
+        var response = JsonSerializer.Deserialize<SteamGridGameApiResponse>(
+            """{"success":true,"data":{"game":{"id":7,"name":"Portal","types":["steam","gog"]}}}""")!;
+
+        Assert.Equal(["steam", "gog"], response.Data.Game.Types);
+    }
 
     [Fact]
     public void MachineSpecs_JsonRoundTripKeepsTheHash_AChangeChangesIt()
