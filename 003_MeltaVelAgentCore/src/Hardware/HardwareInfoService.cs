@@ -599,7 +599,8 @@ public sealed class HardwareInfoService : IHardwareInfoService
         {
             topo.SourceToTarget.TryGetValue(n.GdiDeviceName, out var t);
 
-            var path = t?.MonitorDevicePath; // DISPLAY\BenQ3242\…
+            // The topology gives the \\?\DISPLAY#…#{GUID} interface path; WMI keys use DISPLAY\…\…
+            var path = t?.MonitorDevicePath is { } devicePath ? ConvertPnPInterfaceToEnumPath(devicePath) : null; // DISPLAY\BenQ3242\…
 
             var conn = t?.OutputTechnologyFriendly;
 
@@ -838,9 +839,9 @@ public sealed class HardwareInfoService : IHardwareInfoService
                         if (!string.IsNullOrWhiteSpace(name))
                         {
                             monitorName = name;
-                            // Once a name is found the loop stops, so any serial descriptor after
-                            // it is not read.
-                            break; // prefer the friendly name
+                            // Once a name is found the loop stops, unless the serial is still
+                            // missing and may come in a later descriptor.
+                            if (serial != null) break; // prefer the friendly name
                         }
                     }
                     else if (tag == 0xFF && serial == null)

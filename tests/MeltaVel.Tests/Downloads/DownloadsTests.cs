@@ -90,6 +90,19 @@ public class DownloadsTests(DownloadsFixture f) : IClassFixture<DownloadsFixture
     }
 
     [Fact]
+    public async Task HttpDownloadOfABrokenArchive_EndsInError()
+    {
+        var slug = NewSlug();
+        f.Files[slug + ".7z"] = "not a 7z archive"u8.ToArray();
+
+        var status = await RunAsync(Http(slug, $"{f.Peer}/files/{slug}.7z"));
+
+        Assert.Contains("7z", status.Error);
+        Assert.False(status.IsCompleted);
+        Assert.DoesNotContain(("GameInstallFinished", slug, 0), f.ServerCalls);
+    }
+
+    [Fact]
     public async Task HttpDownloadOfAMissingFile_EndsInError()
     {
         var slug = NewSlug();
@@ -111,7 +124,7 @@ public class DownloadsTests(DownloadsFixture f) : IClassFixture<DownloadsFixture
         using var sftp = new SftpClient("127.0.0.1", 22, "meltavel", "meltavel");
         sftp.Connect();
         foreach (var d in dirs) sftp.CreateDirectory(d);
-        foreach (var file in files) sftp.UploadFile(new MemoryStream(new byte[40_000]), $"{remote}/{file}");
+        foreach (var file in files) sftp.UploadFile(new MemoryStream(new byte[1_000_000]), $"{remote}/{file}");
         try
         {
             var status = await RunAsync(new DownloadRequest { GameSlug = slug, GameTitle = slug, DownloadType = DownloadType.Ftp });
@@ -120,16 +133,45 @@ public class DownloadsTests(DownloadsFixture f) : IClassFixture<DownloadsFixture
             var local = Path.Combine(f.GamesDir, slug);
             Assert.Equal(["bin/data.bin", "cfg/player.txt", "game.ini"],
                 Directory.GetFiles(local, "*", SearchOption.AllDirectories).Select(p => Path.GetRelativePath(local, p)).Order());
-            Assert.Equal(80_000, status.TotalBytes);
+            Assert.Equal((2_000_000, 2_000_000), (status.TotalBytes, status.BytesDownloaded));
             Assert.Equal("Alice", await File.ReadAllTextAsync(playerFile));
             await Until(() => f.ServerCalls.Contains(("GameInstallFinished", slug, 0)));
-            Assert.Equal(Milestones(slug).Distinct(), Milestones(slug));
+            var web = f.WebProgress.Where(p => p.Slug == slug).Select(p => p.Value).ToList();
+            Assert.Equal(web.Distinct().Order(), web);
+            Assert.Equal(100, web[^1]);
+            Assert.Equal(Milestones(slug).Distinct().Order(), Milestones(slug));
             Assert.Contains(100, Milestones(slug));
+            Assert.Equal("GameInstallFinished", f.ServerCalls.Last(c => c.Slug == slug).Method);
         }
         finally
         {
             foreach (var file in files) sftp.DeleteFile($"{remote}/{file}");
             foreach (var d in dirs.Reverse()) sftp.DeleteDirectory(d);
+        }
+    }
+
+    [Fact]
+    public async Task CanceledSftpDownload_EndsCanceled()
+    {
+        var slug = NewSlug();
+        var remote = "/srv/meltavel/games/" + slug;
+        using var sftp = new SftpClient("127.0.0.1", 22, "meltavel", "meltavel");
+        sftp.Connect();
+        sftp.CreateDirectory(remote);
+        sftp.UploadFile(new MemoryStream(new byte[30_000_000]), remote + "/data.bin");
+        try
+        {
+            _manager.Enqueue(new DownloadRequest { GameSlug = slug, GameTitle = slug, DownloadType = DownloadType.Ftp });
+            await Until(() => _manager.GetStatus(slug).BytesDownloaded > 0);
+            await _manager.CancelAsync(slug);
+
+            Assert.True(_manager.GetStatus(slug).IsCanceled, _manager.GetStatus(slug).Error);
+            Assert.DoesNotContain(("GameInstallFinished", slug, 0), f.ServerCalls);
+        }
+        finally
+        {
+            sftp.DeleteFile(remote + "/data.bin");
+            sftp.DeleteDirectory(remote);
         }
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -82,37 +83,56 @@ namespace MeltaVel.Agent.Core.Downloads.Providers
                 
                 downloader.DownloadStarted += async (s, e) =>
                 {
-                    await _agentToServerConnection.SendAsync("GameInstallStarted", request.GameSlug, request.GameTitle);
-                    await _agentToWeb.Clients.All.SendAsync("GameStatusChanged", gameSlug, "Téléchargement en cours...", token);
-                    status.TotalBytes = e.TotalBytesToReceive;
+                    try
+                    {
+                        await _agentToServerConnection.SendAsync("GameInstallStarted", request.GameSlug, request.GameTitle);
+                        await _agentToWeb.Clients.All.SendAsync("GameStatusChanged", gameSlug, "Téléchargement en cours...", token);
+                        status.TotalBytes = e.TotalBytesToReceive;
+                    }
+                    catch (Exception ex)
+                    {
+                        // Thrown out of this async void handler, it would end the process (central link down).
+                        _logger.LogWarning(ex, "Notification de début perdue pour {Game}", gameSlug);
+                    }
                 };
 
                 downloader.DownloadProgressChanged += async (s, e) =>
                 {
-                    status.BytesDownloaded = e.ReceivedBytesSize;
-                    status.TotalBytes = e.TotalBytesToReceive;
-                    status.SpeedMbps = e.BytesPerSecondSpeed / 1024d / 1024d;
-                    var remainingBytes = status.TotalBytes - status.BytesDownloaded;
-                    status.Eta = e.BytesPerSecondSpeed > 0 ? TimeSpan.FromSeconds(remainingBytes / e.BytesPerSecondSpeed) : null;
+                    try
+                    {
+                        status.BytesDownloaded = e.ReceivedBytesSize;
+                        status.TotalBytes = e.TotalBytesToReceive;
+                        status.SpeedMbps = e.BytesPerSecondSpeed / 1024d / 1024d;
+                        var remainingBytes = status.TotalBytes - status.BytesDownloaded;
+                        status.Eta = e.BytesPerSecondSpeed > 0 ? TimeSpan.FromSeconds(remainingBytes / e.BytesPerSecondSpeed) : null;
                     
-                    // Divisor is at least 1, so an unknown or zero total (for example at the start
-                    // of a resume) gives 0 instead of a division by zero or NaN.
-                    var rawProgress = (double)status.BytesDownloaded / (double)Math.Max(1, status.TotalBytes) * 100;
+                        // Divisor is at least 1, so an unknown or zero total (for example at the start
+                        // of a resume) gives 0 instead of a division by zero or NaN.
+                        var rawProgress = (double)status.BytesDownloaded / (double)Math.Max(1, status.TotalBytes) * 100;
 
-                    // adjust progress for total range stage
-                    await downloadProgress.ReportAsync(rawProgress);
+                        // adjust progress for total range stage
+                        await downloadProgress.ReportAsync(rawProgress);
 
-                    // notify server
-                    var milestoneInt = (int)Math.Round(rawProgress / 2d);
-                    // Add returns false for a milestone already sent, so each multiple of 5
-                    // reaches the server at most once across both stages, even when progress
-                    // events repeat the same value.
-                    if (reportToServerMilestones.Contains(milestoneInt) && reportedMilestones.Add(milestoneInt))
-                        await _agentToServerConnection.SendAsync("UserGameProgressChanged", gameSlug,
-                            milestoneInt, token);
+                        // notify server
+                        var milestoneInt = (int)Math.Round(rawProgress / 2d);
+                        // Add returns false for a milestone already sent, so each multiple of 5
+                        // reaches the server at most once across both stages, even when progress
+                        // events repeat the same value.
+                        if (reportToServerMilestones.Contains(milestoneInt) && reportedMilestones.Add(milestoneInt))
+                            await _agentToServerConnection.SendAsync("UserGameProgressChanged", gameSlug,
+                                milestoneInt, token);
+                    }
+                    catch (Exception ex)
+                    {
+                        // Thrown out of this async void handler, it would end the process (central link down).
+                        _logger.LogWarning(ex, "Notification de progression perdue pour {Game}", gameSlug);
+                    }
                 };
 
-                downloader.DownloadFileCompleted += async (s, e) =>
+                // The extraction and install below run as a task that DownloadAsync awaits, so their
+                // failure reaches the caller instead of escaping an event handler.
+                Task installed = Task.CompletedTask;
+                Func<AsyncCompletedEventArgs, Task> install = async e =>
                 {
                     // On cancellation the package is saved so the next call can resume; the
                     // resumable data is kept rather than removed.
@@ -180,12 +200,13 @@ namespace MeltaVel.Agent.Core.Downloads.Providers
                         _persistence.RemovePackage(gameSlug);
                     }
                 };
+                downloader.DownloadFileCompleted += (s, e) => installed = install(e);
 
                 // start download and await completion
                 try
                 {
-                    // Extraction and post-install run inside the DownloadFileCompleted handler,
-                    // not after this call returns.
+                    // The DownloadFileCompleted handler starts the extraction and post-install,
+                    // which may still be running when this call returns.
                     await downloader.DownloadFileTaskAsync(request.Url, request.DestinationPath, token);
                 }
                 catch when (token.IsCancellationRequested)
@@ -193,6 +214,8 @@ namespace MeltaVel.Agent.Core.Downloads.Providers
                     _persistence.SavePackage(gameSlug, downloader.Package);
                     throw;
                 }
+
+                await installed;
             }
             finally
             {

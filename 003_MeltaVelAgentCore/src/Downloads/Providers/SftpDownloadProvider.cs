@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Options;
@@ -80,11 +81,15 @@ public class SftpDownloadProvider(
         // Notification début download
         await _agentToWeb.Clients.All.SendAsync("GameStatusChanged", gameSlug, "Téléchargement en cours...", token);
 
-        await DownloadDirectoryAsync(ftp, remoteGameDir, localGameDir, token, totalSize, async (chunk) =>
+        // Each chunk is handled once the previous one is through, and all of them before the end
+        // below, so the counters and sends keep their order and a failed send fails the download.
+        var watch = Stopwatch.StartNew();
+        var reported = Task.CompletedTask;
+        Func<ulong, Task> report = async (chunk) =>
         {
             downloaded += chunk;
             status.BytesDownloaded = (long)downloaded;
-            status.SpeedMbps = downloaded / 1024.0 / 1024.0 / Math.Max(1, status.Eta?.TotalSeconds ?? 1);
+            status.SpeedMbps = downloaded / 1024.0 / 1024.0 / Math.Max(1, watch.Elapsed.TotalSeconds);
 
             var pourcentage = (double)downloaded / totalSize * 100;
             var roundedProgress = Math.Round(pourcentage);
@@ -106,7 +111,15 @@ public class SftpDownloadProvider(
                     }
                 }
             }
-        });
+        };
+        async Task ReportAfter(Task previous, ulong chunk)
+        {
+            await previous;
+            await report(chunk);
+        }
+
+        await DownloadDirectoryAsync(ftp, remoteGameDir, localGameDir, token, totalSize, chunk => reported = ReportAfter(reported, chunk));
+        await reported;
 
         // Notification configuration
         await _agentToWeb.Clients.All.SendAsync("GameStatusChanged", gameSlug, "Configuration finale...", token);
@@ -182,16 +195,24 @@ public class SftpDownloadProvider(
 
                 ulong previousProgress = 0;
                 // The callback reports the cumulative bytes for this file. The difference turns it
-                // into an increment, with the counter restarting at zero for each file.
-                var result = ftp.BeginDownloadFile(f.FullName, fileStream, null, null, progress =>
+                // into an increment, with the counter restarting at zero for each file. SSH.NET calls
+                // it on pool threads, out of order and even after the end: only a rise counts, and
+                // the file's last bytes are counted once the transfer ends.
+                void Count(ulong progress)
                 {
-                    var chunk = progress - previousProgress;
-                    previousProgress = progress;
-                    onProgress(chunk);
-                });
+                    lock (fileStream)
+                    {
+                        if (progress <= previousProgress) return;
+                        var chunk = progress - previousProgress;
+                        previousProgress = progress;
+                        onProgress(chunk);
+                    }
+                }
+                var result = ftp.BeginDownloadFile(f.FullName, fileStream, null, null, Count);
 
                 // EndDownloadFile blocks until the transfer ends, so it runs on the thread pool.
                 await Task.Run(() => ftp.EndDownloadFile(result));
+                Count((ulong)f.Length);
             }
         }
     }
