@@ -160,9 +160,9 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
 
     public void OpenLauncher()
     {
-        // Checks LauncherUrl but opens LocalUrl plus the authenticate path, so both keys must be
-        // set.
-        if (string.IsNullOrEmpty(_config["LauncherUrl"]))
+        // Opens LocalUrl plus the authenticate path, which redirects to LauncherUrl, so both keys
+        // must be set.
+        if (string.IsNullOrEmpty(_config["LauncherUrl"]) || string.IsNullOrEmpty(_config["LocalUrl"]))
         {
             throw new Exception("Le chemin du launcher n'est pas configuré.");
         }
@@ -217,6 +217,7 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
             {
                 Status = "La mise à jour v"+ _newVersion.TargetFullRelease.Version .ToFullString() + " sera installée après le redémarrage de l'agent.";
                 NewUpdateAvailable = true;
+                IsUpdating = false;
                 return;
             }
 
@@ -231,6 +232,7 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
         catch (Exception ex)
         {
             _logger.LogError(ex,"Erreur lors de la vérification des mises à jour");
+            IsUpdating = false;
         }
     }
 
@@ -242,9 +244,15 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
             // stops, so a later change of user is not picked up.
             if (File.Exists(Const.AuthDllPath))
             {
-                // Reads the JWT without validating its signature; a malformed token throws and
-                // ends the loop.
-                var jwtHandler = new JwtSecurityToken(File.ReadAllText(Const.AuthDllPath));
+                // Reads the JWT without validating its signature; a token still being written or
+                // malformed is read again a second later.
+                JwtSecurityToken jwtHandler;
+                try { jwtHandler = new JwtSecurityToken(File.ReadAllText(Const.AuthDllPath)); }
+                catch (Exception)
+                {
+                    await Task.Delay(1000, cancellationToken);
+                    continue;
+                }
                 var name = jwtHandler.Claims.FirstOrDefault(c => c.Type == "name");
                 if (name == null)
                 {
