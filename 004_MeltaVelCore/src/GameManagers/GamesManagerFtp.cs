@@ -597,16 +597,25 @@ public class GamesManagerFtp(
 
                 var previousProgress = 0UL;
 
-                // On lance le téléchargement en tâche de fond
-                var result = ftp.BeginDownloadFile(entry.FullName, fileStream, null, null, progress =>
+                // SSH.NET rappelle sur des threads du pool, dans le désordre et même après la fin :
+                // seule une hausse compte, et les derniers octets du fichier sont comptés à la fin.
+                void Count(ulong progress)
                 {
-                    var transferred = progress - previousProgress;
-                    previousProgress = progress;
-                    onProgress(transferred);
-                });
+                    lock (fileStream)
+                    {
+                        if (progress <= previousProgress) return;
+                        var transferred = progress - previousProgress;
+                        previousProgress = progress;
+                        onProgress(transferred);
+                    }
+                }
+
+                // On lance le téléchargement en tâche de fond
+                var result = ftp.BeginDownloadFile(entry.FullName, fileStream, null, null, Count);
 
                 // On attend la fin du téléchargement
                 await Task.Run(() => ftp.EndDownloadFile(result));
+                Count((ulong)entry.Length);
             }
         }
     }
