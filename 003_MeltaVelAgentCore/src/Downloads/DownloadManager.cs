@@ -38,8 +38,9 @@ public class DownloadManager(IEnumerable<IDownloadProvider> providers, ILogger<D
         {
             logger.LogInformation("Téléchargement de {Game} ({Type})", request.GameSlug, provider.Type);
             await provider.DownloadAsync(request, status, token);
-            // Le fournisseur HTTP extrait et termine dans l'événement de fin du téléchargement, qui pose
-            // lui-même IsCompleted ; les autres ont fini quand DownloadAsync rend la main.
+            // Le fournisseur HTTP pose lui-même IsCompleted après l'extraction, car il rend aussi la main
+            // sans exception sur un téléchargement annulé ou en erreur ; les autres ont fini quand
+            // DownloadAsync rend la main.
             if (provider.Type != DownloadType.Http) status.IsCompleted = true;
         }
         catch (Exception) when (token.IsCancellationRequested)
