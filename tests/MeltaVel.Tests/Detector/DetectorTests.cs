@@ -73,7 +73,8 @@ public class DetectorScanTests
         await Task.Delay(1000);
 
         Process.Start("kill", ["-TERM", detector.Process.Id.ToString()]).WaitForExit();
-        Assert.True(detector.Process.WaitForExit(30_000));
+        // Unlike WaitForExit(timeout), this also waits for the last lines of output.
+        await detector.Process.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
 
         Assert.Equal(0, detector.Process.ExitCode);
         Assert.Contains(output, line => line.Contains("Service de détection arrêté."));
