@@ -19,8 +19,8 @@ GRANT ALL PRIVILEGES ON meltavel.* TO 'meltavel'@'localhost';
 GRANT ALL PRIVILEGES ON meltavel.* TO 'meltavel'@'127.0.0.1';
 FLUSH PRIVILEGES;
 SQL
-if [ -f 001_MeltaVelServerDetectorCore/game_server.sql ]; then
-  mariadb -u root meltavel < 001_MeltaVelServerDetectorCore/game_server.sql
+if [ -f src/MeltaVel.Server.Detector.Core/game_server.sql ]; then
+  mariadb -u root meltavel < src/MeltaVel.Server.Detector.Core/game_server.sql
 fi
 
 # SFTP: account meltavel / meltavel, games in /srv/meltavel/games, archives in /srv/meltavel/compressed;
