@@ -42,7 +42,7 @@ public class RustStatusResponse
     /// Parses the plain-text status output line by line with regexes; fields that don't match keep
     /// their defaults (empty string or 0).
     /// </summary>
-    public static RustStatusResponse FromJson(string raw)
+    public static RustStatusResponse FromText(string raw)
     {
         var result = new RustStatusResponse();
 

@@ -101,7 +101,7 @@ namespace MeltaVel.Server.Detector.Core.Services
         public async Task<RustStatusResponse?> GetStatusAsync()
         {
             var result = await SendCommand("status");
-            return result != null ? RustStatusResponse.FromJson(result) : null;
+            return result != null ? RustStatusResponse.FromText(result) : null;
 
         }
 

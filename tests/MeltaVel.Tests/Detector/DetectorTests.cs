@@ -167,7 +167,7 @@ public class DetectorParsingTests
     [InlineData("hostname: Test Rust\nversion : 2590 secure\nmap     : Procedural Map\n", 0, 0, 0, 0)]
     public void StatusText_GivesHostnameVersionMapAndCounts(string raw, int players, int max, int queued, int joining)
     {
-        var s = RustStatusResponse.FromJson(raw);
+        var s = RustStatusResponse.FromText(raw);
 
         Assert.Equal(("Test Rust", "2590 secure", "Procedural Map", players, max, queued, joining),
             (s.Hostname, s.Version, s.Map, s.Players, s.MaxPlayers, s.Queued, s.Joining));
