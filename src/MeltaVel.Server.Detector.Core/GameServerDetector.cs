@@ -9,7 +9,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using MeltaVel.Server.Detector.Core.Models;
 using MeltaVel.Server.Detector.Core.Services;
-using static MeltaVel.Server.Detector.Core.GameServerDetector;
 
 namespace MeltaVel.Server.Detector.Core
 {

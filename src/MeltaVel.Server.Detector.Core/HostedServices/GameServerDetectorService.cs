@@ -92,7 +92,7 @@ public class GameServerDetectorService : IHostedService, IDisposable
                         }).ToList() ?? new()
                     };
                     _logger.LogInformation("{Game} → {Players}/{Max} joueurs connectés",
-                        server.GameSlug, rconServer?.Players.Count, rconServer?.MaxPlayers);
+                        server.GameSlug, rconServer.Players.Count, rconServer.MaxPlayers);
                     
                     await _detector.PostServerInfoAsync(rconServer);
                 }

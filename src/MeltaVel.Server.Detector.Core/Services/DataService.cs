@@ -45,11 +45,9 @@ namespace MeltaVel.Server.Detector.Core.Services
 
             try
             {
-                var result = await con.QueryAsync<GameServer>(
+                return await con.QueryAsync<GameServer>(
                     "SELECT * FROM game_server WHERE monitor = 1"
                 );
-
-                return result;
             }
             catch (Exception ex)
             {
