@@ -54,7 +54,7 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
 
     private UpdateInfo? _newVersion;
     private readonly UpdateManager _um;
-    private readonly CancellationTokenSource _cs;
+    private readonly CancellationTokenSource _cts;
     private readonly IConfiguration _config;
     private readonly ApiHostService _apiHostService;
     private readonly ILogger<MainViewModel> _logger;
@@ -96,11 +96,11 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
 
         // The token is created here and never cancelled in this class, so both loops run for the
         // life of the instance.
-        _cs = new CancellationTokenSource();
+        _cts = new CancellationTokenSource();
         // Fire-and-forget: the constructor does not await these tasks, so an exception inside them
         // is not observed here.
-        WaitForUserLogin(_cs.Token).ConfigureAwait(false);
-        StartAutomaticUpdatesCheck(_cs.Token).ConfigureAwait(false);
+        WaitForUserLogin(_cts.Token).ConfigureAwait(false);
+        StartAutomaticUpdatesCheck(_cts.Token).ConfigureAwait(false);
     }
 
     private async Task StartAutomaticUpdatesCheck(CancellationToken token)
@@ -111,7 +111,7 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
             await Task.Delay(TimeSpan.FromMinutes(5), token);
             // Passes restart false, so a periodic check only downloads and flags
             // NewUpdateAvailable; applying waits for RestartWithUpdates.
-            await CheckForUpdates(_cs.Token, false);
+            await CheckForUpdates(_cts.Token, false);
         }
     }
     
@@ -246,14 +246,14 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
             {
                 // Reads the JWT without validating its signature; a token still being written or
                 // malformed is read again a second later.
-                JwtSecurityToken jwtHandler;
-                try { jwtHandler = new JwtSecurityToken(File.ReadAllText(Const.AuthDllPath)); }
+                JwtSecurityToken jwt;
+                try { jwt = new JwtSecurityToken(File.ReadAllText(Const.AuthDllPath)); }
                 catch (Exception)
                 {
                     await Task.Delay(1000, cancellationToken);
                     continue;
                 }
-                var name = jwtHandler.Claims.FirstOrDefault(c => c.Type == "name");
+                var name = jwt.Claims.FirstOrDefault(c => c.Type == "name");
                 if (name == null)
                 {
                     await Task.Delay(1000, cancellationToken);
@@ -277,7 +277,7 @@ public partial class MainViewModel : ObservableRecipient, IRecipient<LogMessage>
     public IRelayCommand StartApiCommand => new RelayCommand(async () => await StartApi());
     public IRelayCommand StopApiCommand => new RelayCommand(async () => await StopApi());
     public IRelayCommand RestartApiCommand => new RelayCommand(async () => await RestartApi());
-    public IRelayCommand CheckForUpdatesCommand => new RelayCommand(async () => await CheckForUpdates(_cs.Token));
+    public IRelayCommand CheckForUpdatesCommand => new RelayCommand(async () => await CheckForUpdates(_cts.Token));
 
     /// <summary>
     /// Stands ready for the case where a background check already downloaded an update; with none

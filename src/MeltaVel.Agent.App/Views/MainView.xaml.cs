@@ -30,13 +30,12 @@ namespace MeltaVel.Agent.App.Views
         {
             if (DataContext is MainViewModel vm)
             {
-                var scrollTarget = Logs;
                 // Scrolls to the newest entry on every change, including removals; Count is
                 // checked because a cleared list has no last item.
                 vm.Logs.CollectionChanged += (_, __) =>
                 {
-                    if (scrollTarget.Items.Count > 0)
-                        scrollTarget.ScrollIntoView(scrollTarget.Items[^1]);
+                    if (Logs.Items.Count > 0)
+                        Logs.ScrollIntoView(Logs.Items[^1]);
                 };
             }
         }
