@@ -76,7 +76,7 @@ public class GamesManagerFtp(
         using var ftp = new SftpClient(ftpConfig.Value.Host, ftpConfig.Value.Port, ftpConfig.Value.User,
             ftpConfig.Value.Password);
         await ftp.ConnectAsync(token);
-        var localDir1 = Path.Combine(storage.LocalGamesDir, gameSlug);
+        var localGameDir = Path.Combine(storage.LocalGamesDir, gameSlug);
 
 
         try
@@ -99,7 +99,7 @@ public class GamesManagerFtp(
             logger.LogInformation("Démarrage du listing des fichiers dans {remotgeGameDir}", remoteGameDir);
             // Pour les très gros jeux, le FTP fait un premier parcours des fichiers si on lance que la méthode GetTotalSizeAsync.
             // On passe donc par le listing des fichiers qui lui fait un parcours avant
-            var p = ftp.ListDirectoryAsync(remoteGameDir, token);
+            var fileListing = ftp.ListDirectoryAsync(remoteGameDir, token);
 
 
             // On ajoute une pause de 5 secondes pour laisser le temps au FTP d'effectuer d'autres opérations
@@ -135,7 +135,7 @@ public class GamesManagerFtp(
             var sw = new Stopwatch();
             sw.Start();
             // Lancer DownloadDirectoryAsync en tant que tâche
-            var downloadTask = DownloadDirectoryAsync(ftp, remoteGameDir, localDir1, token, totalSize,
+            var downloadTask = DownloadDirectoryAsync(ftp, remoteGameDir, localGameDir, token, totalSize,
                 progress =>
                 {
                     totalDownloaded += progress;
@@ -840,24 +840,24 @@ public class GamesManagerFtp(
 
         if (game.Screenshots.Count > 0)
         {
-            foreach (var firstCover in game.Screenshots)
+            foreach (var screenshot in game.Screenshots)
             {
-                var coverPath = PathUtils.Combine("/", resourcesDir, firstCover.Key);
-                if (!await UploadFileAsync(ftp, coverPath, firstCover.Value, token))
-                    return TR.Error("Error uploading screenshot to " + coverPath);
+                var screenshotPath = PathUtils.Combine("/", resourcesDir, screenshot.Key);
+                if (!await UploadFileAsync(ftp, screenshotPath, screenshot.Value, token))
+                    return TR.Error("Error uploading screenshot to " + screenshotPath);
 
-                installableGame.Screenshots.Add(firstCover.Key);
+                installableGame.Screenshots.Add(screenshot.Key);
             }
         }
 
         if (game.Logo.Count > 0)
         {
-            var firstCover = game.Logo.First();
-            var coverPath = PathUtils.Combine("/", resourcesDir, firstCover.Key);
-            if (!await UploadFileAsync(ftp, coverPath, firstCover.Value, token))
-                return TR.Error("Error uploading logo to " + coverPath);
+            var firstLogo = game.Logo.First();
+            var logoPath = PathUtils.Combine("/", resourcesDir, firstLogo.Key);
+            if (!await UploadFileAsync(ftp, logoPath, firstLogo.Value, token))
+                return TR.Error("Error uploading logo to " + logoPath);
 
-            installableGame.Logo = firstCover.Key;
+            installableGame.Logo = firstLogo.Key;
         }
 
         // Création du fichier game.ini
@@ -1038,8 +1038,8 @@ public class GamesManagerFtp(
             if (File.Exists(localPath))
             {
                 logger.LogInformation("Resource downloaded to {localPath}", localPath);
-                var lol = await File.ReadAllBytesAsync(localPath);
-                await File.WriteAllBytesAsync(localPath, lol);
+                var bytes = await File.ReadAllBytesAsync(localPath);
+                await File.WriteAllBytesAsync(localPath, bytes);
             }
         }
         finally
@@ -1084,8 +1084,7 @@ public class GamesManagerFtp(
             await ftp.ListDirectoryAsync(gameDirectory, token).ToListAsync(token);
 
 
-            var totalSize = await GetTotalSizeAsync(ftp, gameDirectory, token);
-            size = totalSize;
+            size = await GetTotalSizeAsync(ftp, gameDirectory, token);
         }
         catch (Exception e)
         {
@@ -1097,8 +1096,7 @@ public class GamesManagerFtp(
             ftp.Disconnect();
         }
 
-        size = Math.Round(size / 1024.0 / 1024 / 1024, 1);
-        return size;
+        return Math.Round(size / 1024.0 / 1024 / 1024, 1);
     }
 
     /// <summary>

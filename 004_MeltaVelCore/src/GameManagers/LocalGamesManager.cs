@@ -8,13 +8,13 @@ namespace MeltaVel.Core.GameManagers;
 /// </summary>
 public class LocalGamesManager
 {
-    private Storage gd;
-    private IniManager ge;
+    private Storage _storage;
+    private IniManager _iniManager;
 
     public LocalGamesManager(Storage storage, IniManager iniManager)
     {
-        gd = storage;
-        ge = iniManager;
+        _storage = storage;
+        _iniManager = iniManager;
     }
 
 
@@ -48,7 +48,7 @@ public class LocalGamesManager
 
                     // Installed means a game.ini exists under the same folder name in the local
                     // games dir, which overrides the looser directory check done in GetGame.
-                    game.IsInstalled = File.Exists(Path.Combine(gd.LocalGamesDir, game.FolderSlug, "game.ini"));
+                    game.IsInstalled = File.Exists(Path.Combine(_storage.LocalGamesDir, game.FolderSlug, "game.ini"));
 
                     games.Add(game);
                 }
@@ -71,13 +71,13 @@ public class LocalGamesManager
         }
 
         // lit le fichier game.ini
-        InstallableGame installableGame = ge.ReadGameIni(iniPath, true);
+        InstallableGame installableGame = _iniManager.ReadGameIni(iniPath, true);
         // The slug is the last segment of the folder path, so renaming a folder changes the game's
         // identity.
         installableGame.FolderSlug = Path.GetFileName(gameFolder);
         // Only checks that the folder exists; an empty or partial install counts as installed
         // here.
-        installableGame.IsInstalled = Directory.Exists(Path.Combine(gd.LocalGamesDir, installableGame.FolderSlug));
+        installableGame.IsInstalled = Directory.Exists(Path.Combine(_storage.LocalGamesDir, installableGame.FolderSlug));
 
         return installableGame;
 
