@@ -30,8 +30,8 @@ public static class UrlProtocolRegistration
     {
         try
         {
-            using var hkcr64 = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, view);
-            using var protoKey = hkcr64.CreateSubKey(protocol, true);
+            using var hkcr = RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, view);
+            using var protoKey = hkcr.CreateSubKey(protocol, true);
             if (protoKey == null) return;
 
             // The empty "URL Protocol" value below is what marks this key as a link protocol for

@@ -263,10 +263,8 @@ public sealed class HardwareInfoService : IHardwareInfoService
         using (var psearcher =
                new ManagementObjectSearcher("SELECT Tag, SerialNumber FROM Win32_PhysicalMedia"))
         {
-            foreach (ManagementObject pm in psearcher.Get().Cast<ManagementObject>())
+            foreach (ManagementObject mo in psearcher.Get().Cast<ManagementObject>())
             {
-                var mo = (ManagementBaseObject)pm;
-
                 // Tag is often like "\\.\PHYSICALDRIVE0"
                 var tag = mo["Tag"]?.ToString();
                 var ser = mo["SerialNumber"]?.ToString()?.Trim();
@@ -278,10 +276,8 @@ public sealed class HardwareInfoService : IHardwareInfoService
             }
         }
 
-        foreach (ManagementObject dmo in driveMos)
+        foreach (ManagementObject mo in driveMos)
         {
-            var mo = (ManagementBaseObject)dmo;
-
             var deviceId = mo["DeviceID"]?.ToString(); // e.g. \\.\PHYSICALDRIVE0
             var sizeRaw = ToULong(mo["Size"]);
             var model = mo["Model"]?.ToString();
@@ -323,7 +319,7 @@ public sealed class HardwareInfoService : IHardwareInfoService
             // The dictionary is keyed by trimmed serial, and entries with a blank serial are left
             // out. If two disks report the same serial, ToDictionary throws, and the outer catch
             // then skips the whole enrichment.
-            var byPnpIndex = phys.Select(m => new { Mo = m, Serial = (((ManagementBaseObject)m)["SerialNumber"]?.ToString() ?? "").Trim() })
+            var bySerial = phys.Select(m => new { Mo = m, Serial = (m["SerialNumber"]?.ToString() ?? "").Trim() })
                 .Where(x => !string.IsNullOrWhiteSpace(x.Serial))
                 .ToDictionary(x => x.Serial, x => x.Mo, StringComparer.OrdinalIgnoreCase);
 
@@ -333,7 +329,7 @@ public sealed class HardwareInfoService : IHardwareInfoService
 
                 if (!string.IsNullOrWhiteSpace(d.SerialNumber))
                 {
-                    byPnpIndex.TryGetValue(d.SerialNumber, out match);
+                    bySerial.TryGetValue(d.SerialNumber, out match);
                 }
 
                 // This fallback runs only when matching by serial found nothing. It takes the
@@ -341,8 +337,8 @@ public sealed class HardwareInfoService : IHardwareInfoService
                 // both resolve to the same entry.
                 match ??= phys.FirstOrDefault(m =>
                 {
-                    var friendly = ((ManagementBaseObject)m)["FriendlyName"]?.ToString() ?? "";
-                    var size = ToULong(((ManagementBaseObject)m)["Size"]) ?? 0UL;
+                    var friendly = m["FriendlyName"]?.ToString() ?? "";
+                    var size = ToULong(m["Size"]) ?? 0UL;
                     // A name matches when either string contains the other, in either direction,
                     // ignoring case. Both a name match and a size match are needed, so a disk with
                     // no model or no size is never matched this way.
@@ -358,11 +354,11 @@ public sealed class HardwareInfoService : IHardwareInfoService
 
                 if (match is not null)
                 {
-                    var mediaType = MapMediaType(((ManagementBaseObject)match)["MediaType"]);
-                    var busType = MapBusType(((ManagementBaseObject)match)["BusType"]);
-                    var spindle = ((ManagementBaseObject)match)["SpindleSpeed"] as uint?;
+                    var mediaType = MapMediaType(match["MediaType"]);
+                    var busType = MapBusType(match["BusType"]);
+                    var spindle = match["SpindleSpeed"] as uint?;
 
-                    d.FriendlyName ??= ((ManagementBaseObject)match)["FriendlyName"]?.ToString();
+                    d.FriendlyName ??= match["FriendlyName"]?.ToString();
                     // Each field uses ??= so values already set from Win32_DiskDrive are kept and
                     // only gaps are filled.
                     d.MediaType ??= mediaType;     // HDD/SSD/SCM/Unspecified
@@ -604,9 +600,9 @@ public sealed class HardwareInfoService : IHardwareInfoService
 
             var conn = t?.OutputTechnologyFriendly;
 
-            (string? Mfg, string? Model, string? Serial, string? UserName)? edid = null;
+            (string? Mfg, string? Model, string? Serial, string? UserFriendlyName)? edid = null;
 
-            (int? Width, int? HeightCm) size = (null, null);
+            (int? WidthCm, int? HeightCm) size = (null, null);
 
             // Exact instance (with full suffix) first
 
@@ -638,7 +634,7 @@ public sealed class HardwareInfoService : IHardwareInfoService
 
                         // The size taken from the prefix match is used only if the exact-path
                         // lookup gave no size at all.
-                        if (size is { Width: null, HeightCm : null } && sizeById.TryGetValue(first.Key, out var s1))
+                        if (size is { WidthCm: null, HeightCm : null } && sizeById.TryGetValue(first.Key, out var s1))
                         {
                             size = s1;
                         }
@@ -679,12 +675,12 @@ public sealed class HardwareInfoService : IHardwareInfoService
                 Manufacturer = parsed?.Manufacturer ?? edid?.Mfg,
                 Model = parsed?.Model ?? edid?.Model,
                 SerialNumber = parsed?.Serial ?? edid?.Serial,
-                UserFriendlyName = parsed?.MonitorName ?? edid?.UserName,
+                UserFriendlyName = parsed?.MonitorName ?? edid?.UserFriendlyName,
                 PnpDeviceId = path ?? t?.MonitorFriendlyName,
                 Connection = conn,
                 PhysicalWidthCm = (parsed?.PhysicalWidthCm > 0 && parsed?.PhysicalHeightCm > 0)
                     ? parsed!.PhysicalWidthCm
-                    : size.Width,
+                    : size.WidthCm,
                 PhysicalHeightCm = (parsed?.PhysicalHeightCm > 0 && parsed?.PhysicalWidthCm > 0)
                     ? parsed!.PhysicalHeightCm
                     : size.HeightCm,
@@ -893,8 +889,8 @@ public sealed class HardwareInfoService : IHardwareInfoService
         return Encoding.ASCII.GetString(buf).Replace("\0", "").Trim().TrimEnd('\n', '\r', ' ');
     }
 
-    #region (1) WmiMonitorID: friendly identity
-    private static Dictionary<string, (string? Mfg, string? Model, string? Serial, string? UserName)> ReadEdidByInstance()
+    #region WmiMonitorID: friendly identity
+    private static Dictionary<string, (string? Mfg, string? Model, string? Serial, string? UserFriendlyName)> ReadEdidByInstance()
     {
         var dict = new Dictionary<string, (string?, string?, string?, string?)>(StringComparer.OrdinalIgnoreCase);
 
@@ -935,7 +931,7 @@ public sealed class HardwareInfoService : IHardwareInfoService
         return dict;
     }
 
-    private static Dictionary<string, (int? Width, int? HeightCm)> ReadPhysicalSizeByInstance()
+    private static Dictionary<string, (int? WidthCm, int? HeightCm)> ReadPhysicalSizeByInstance()
     {
         var dict = new Dictionary<string, (int?, int?)>(StringComparer.OrdinalIgnoreCase);
 
@@ -968,7 +964,7 @@ public sealed class HardwareInfoService : IHardwareInfoService
 
     #endregion
 
-    #region (4) WmiMonitorConnectionParams: technology
+    #region WmiMonitorConnectionParams: technology
 
     private static Dictionary<string, string?> ReadConnectionByInstance()
     {

@@ -14,7 +14,6 @@ using Downloader;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
-using MeltaVel.Agent.Core.Downloads.Providers;
 using MeltaVel.Agent.Core.Downloads.Progress;
 using MeltaVel.Core;
 using MeltaVel.Core.Hubs;
@@ -108,7 +107,7 @@ namespace MeltaVel.Agent.Core.Downloads.Providers
                     
                         // Divisor is at least 1, so an unknown or zero total (for example at the start
                         // of a resume) gives 0 instead of a division by zero or NaN.
-                        var rawProgress = (double)status.BytesDownloaded / (double)Math.Max(1, status.TotalBytes) * 100;
+                        var rawProgress = (double)status.BytesDownloaded / Math.Max(1, status.TotalBytes) * 100;
 
                         // adjust progress for total range stage
                         await downloadProgress.ReportAsync(rawProgress);
